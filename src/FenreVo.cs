@@ -125,7 +125,7 @@ namespace FenreVo
         public static void Rodar()
         {
             // The suggestion is FenreVo on the system drive's root, with C:\ if no root is found.
-            string sugerir = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\", "FenreVo");
+            string sugerir = Path.Combine((Environment.SystemDirectory != "" ? Path.GetPathRoot(Environment.SystemDirectory) : null) ?? "C:\\", "FenreVo");
             using (Form f = new Form
             {
                 Text = "Instalar o FenreVo Remastered",
@@ -168,9 +168,9 @@ namespace FenreVo
                         string destino = Path.GetFullPath(caixa.Text.Trim());
                         string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
                         string pf86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-                        // On 32-bit Windows ProgramFilesX86 can be empty, and every path starts
-                        // with "", so the empty case is excluded before comparing.
-                        if (destino.StartsWith(pf, StringComparison.OrdinalIgnoreCase) ||
+                        // On 32-bit Windows ProgramFilesX86 can be empty (under Mono both are), and
+                        // every path starts with "", so the empty case is excluded before comparing.
+                        if ((pf != "" && destino.StartsWith(pf, StringComparison.OrdinalIgnoreCase)) ||
                             (pf86 != "" && destino.StartsWith(pf86, StringComparison.OrdinalIgnoreCase)))
                             throw new Exception("Escolha uma pasta fora de \"Arquivos de Programas\" (o jogo precisa gravar na propria pasta).");
                         // The folder is created first so the drive can be queried even for a new
