@@ -196,8 +196,8 @@ namespace FenreVo
                     string arq = Path.Combine(pasta, a.p.Replace('/', Path.DirectorySeparatorChar));
                     var info = new FileInfo(arq);
                     if (!info.Exists) { faltam.Add(a); total += a.t; continue; }
-                    // arquivos marcados com "c": basta existirem
-                    if (a.c) continue;
+                    // arquivos marcados com "c" e os pessoais do jogador: basta existirem
+                    if (a.c || Pessoal.Contains(a.p.ToLowerInvariant())) continue;
                     if (info.Length != a.t) { faltam.Add(a); total += a.t; continue; }
                     string assin = info.Length + "|" + info.LastWriteTimeUtc.Ticks;
                     string[] ca;
