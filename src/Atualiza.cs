@@ -537,12 +537,12 @@ namespace FenreVo
     /// <summary>servidor, contas e dados fixos</summary>
     static class Cfg
     {
-        public static string Url { get { return "https://atualizacao.example/"; } }
+        public static string Url { get { return Environment.GetEnvironmentVariable("FENREVO_URL") ?? "https://atualizacao.example/"; } }
         public static string Usuario { get { return "USUARIO_PLACEHOLDER"; } }
         public static string Senha { get { return "SENHA_PLACEHOLDER"; } }
         public static string Ip { get { return "203.0.113.10"; } }
         public static string Porta { get { return "PORTA_PLACEHOLDER"; } }
-        public static string StatusUrl { get { return "https://status.example/"; } }
+        public static string StatusUrl { get { return Environment.GetEnvironmentVariable("FENREVO_STATUS_URL") ?? "https://status.example/"; } }
         public static string SiteUrl { get { return "https://site.example/"; } }
         public const int ApagarIniSegundos = 300;
     }
