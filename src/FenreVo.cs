@@ -264,7 +264,7 @@ namespace FenreVo
         private bool? online;
         private int jogadores = -1;
         private Rectangle? sobre;
-        private Point arrasto;
+        private Point arrasto, inicio;
         private readonly System.Windows.Forms.Timer relogio;
 
         public Janela()
@@ -291,7 +291,7 @@ namespace FenreVo
                 // UI thread.
                 BeginInvoke((Action)delegate { texto = t; prog = p; Invalidate(); });
             };
-            MouseDown += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) arrasto = e.Location; };
+            MouseDown += delegate(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { arrasto = e.Location; inicio = Location; } };
             MouseMove += AoMover;
             MouseUp += AoClicar;
             // Status do servidor (online + jogadores conectados), no fundo (sem travar se off):
@@ -382,9 +382,9 @@ namespace FenreVo
         private void AoClicar(object s, MouseEventArgs e)
         {
             if (e.Button != MouseButtons.Left) return;
-            // A release more than 4 px (horizontal plus vertical) from the press point was a
-            // window drag, not a click.
-            if (Math.Abs(e.X - arrasto.X) + Math.Abs(e.Y - arrasto.Y) > 4) return;
+            // A release more than 4 px (horizontal plus vertical) from the press point on the
+            // screen (the window follows the mouse while dragged) was a window drag, not a click.
+            if (Math.Abs(e.X - arrasto.X + Location.X - inicio.X) + Math.Abs(e.Y - arrasto.Y + Location.Y - inicio.Y) > 4) return;
             if (E(RFechar).Contains(e.Location)) { Close(); return; }
             if (E(RMin).Contains(e.Location)) { WindowState = FormWindowState.Minimized; return; }
             if (E(RSite).Contains(e.Location)) { try { Process.Start(Cfg.SiteUrl); } catch { } return; }

@@ -183,6 +183,17 @@ namespace FenreVo
                 Esperar(() => Equals(Campo(j, "online"), true) && Equals(Campo(j, "falhou"), true));
                 Assert.Equal(1234, Campo(j, "jogadores"));
                 Assert.StartsWith("Erro: ", (string)Campo(j, "texto"));
+                // Arrastada pelo botao fechar, a janela segue o mouse e nao fecha; um clique fecha.
+                var f = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+                var x = ((System.Drawing.Rectangle)typeof(Janela).GetMethod("E", f).Invoke(j, new[] { typeof(Janela).GetField("RFechar", f).GetValue(null) })).Location + new System.Drawing.Size(10, 10);
+                var antes = j.Location;
+                foreach (string ev in new[] { "OnMouseDown", "OnMouseMove", "OnMouseUp" })
+                    typeof(Control).GetMethod(ev, f).Invoke(j, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x.X + (ev == "OnMouseMove" ? 30 : 0), x.Y, 0) });
+                Assert.Equal(antes.X + 30, j.Location.X);
+                Assert.False(j.IsDisposed);
+                foreach (string ev in new[] { "OnMouseDown", "OnMouseUp" })
+                    typeof(Control).GetMethod(ev, f).Invoke(j, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x.X, x.Y, 0) });
+                Assert.True(j.IsDisposed);
             }
         }
 
