@@ -186,13 +186,12 @@ namespace FenreVo
                 // Arrastada pelo botao fechar, a janela segue o mouse e nao fecha; um clique fecha.
                 var f = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
                 var x = ((System.Drawing.Rectangle)typeof(Janela).GetMethod("E", f).Invoke(j, new[] { typeof(Janela).GetField("RFechar", f).GetValue(null) })).Location + new System.Drawing.Size(10, 10);
+                void Mouse(string ev, int dx) => typeof(Control).GetMethod(ev, f).Invoke(j, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x.X + dx, x.Y, 0) });
                 var antes = j.Location;
-                foreach (string ev in new[] { "OnMouseDown", "OnMouseMove", "OnMouseUp" })
-                    typeof(Control).GetMethod(ev, f).Invoke(j, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x.X + (ev == "OnMouseMove" ? 30 : 0), x.Y, 0) });
+                Mouse("OnMouseDown", 0); Mouse("OnMouseMove", 30); Mouse("OnMouseUp", 0);
                 Assert.Equal(antes.X + 30, j.Location.X);
                 Assert.False(j.IsDisposed);
-                foreach (string ev in new[] { "OnMouseDown", "OnMouseUp" })
-                    typeof(Control).GetMethod(ev, f).Invoke(j, new object[] { new MouseEventArgs(MouseButtons.Left, 1, x.X, x.Y, 0) });
+                Mouse("OnMouseDown", 0); Mouse("OnMouseUp", 0);
                 Assert.True(j.IsDisposed);
             }
         }
