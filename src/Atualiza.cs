@@ -332,7 +332,7 @@ namespace FenreVo
         {
             try
             {
-                string cemIsso = Path.Combine(pasta, "crash_enviados");
+                string enviados = Path.Combine(pasta, "crash_enviados");
                 foreach (string dmp in Directory.GetFiles(pasta, "*.dmp"))
                 {
                     var info = new FileInfo(dmp);
@@ -347,8 +347,8 @@ namespace FenreVo
                         using (var dst = req.GetRequestStream())
                         using (var src = File.OpenRead(dmp)) src.CopyTo(dst);
                         using (req.GetResponse()) { }
-                        Directory.CreateDirectory(cemIsso);
-                        string onde = Path.Combine(cemIsso, info.Name);
+                        Directory.CreateDirectory(enviados);
+                        string onde = Path.Combine(enviados, info.Name);
                         // File.Move fails if the target exists, so a same-named older report is
                         // removed first.
                         if (File.Exists(onde)) File.Delete(onde);
@@ -357,9 +357,9 @@ namespace FenreVo
                     catch { } // sem rede/sem login: o relatorio fica la para a proxima vez
                 }
                 // limita a 10 relatorios guardados
-                if (Directory.Exists(cemIsso))
+                if (Directory.Exists(enviados))
                 {
-                    var vistos = new DirectoryInfo(cemIsso).GetFiles("*.dmp");
+                    var vistos = new DirectoryInfo(enviados).GetFiles("*.dmp");
                     // Newest first, so everything past the tenth is deleted.
                     Array.Sort(vistos, delegate(FileInfo a, FileInfo b) { return b.LastWriteTime.CompareTo(a.LastWriteTime); });
                     for (int i = 10; i < vistos.Length; i++) try { vistos[i].Delete(); } catch { }

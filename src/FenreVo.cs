@@ -70,8 +70,8 @@ namespace FenreVo
         /// True se o launcher foi substituido (e o novo iniciou).
         public static bool Tentar()
         {
-            string ate = Application.ExecutablePath;
-            string antigo = ate + ".antigo", novo = ate + ".novo";
+            string exe = Application.ExecutablePath;
+            string antigo = exe + ".antigo", novo = exe + ".novo";
             // The previous swap renamed the running exe to .antigo; Windows lets a running
             // executable be renamed but not deleted, so it can only be removed on a later start.
             try { if (File.Exists(antigo)) File.Delete(antigo); } catch { }
@@ -83,7 +83,7 @@ namespace FenreVo
                     shaRemoto = sr.ReadToEnd().Trim().ToLowerInvariant();
                 // A SHA-256 hex digest is 64 characters, so any other length (error page, empty
                 // body) skips the update; an equal hash means this exe is already current.
-                if (shaRemoto.Length != 64 || shaRemoto == Sha(ate)) return false;
+                if (shaRemoto.Length != 64 || shaRemoto == Sha(exe)) return false;
 
                 using (var resp = Pedido(Cfg.Url + "launcher/FenreVo.exe").GetResponse())
                 using (var s = resp.GetResponseStream())
@@ -95,12 +95,12 @@ namespace FenreVo
 
                 // Rename the running exe out of the way first; if moving the new file into place
                 // fails, the old one is put back so the launcher path never stays empty.
-                File.Move(ate, antigo);
-                try { File.Move(novo, ate); }
-                catch { File.Move(antigo, ate); return false; }
+                File.Move(exe, antigo);
+                try { File.Move(novo, exe); }
+                catch { File.Move(antigo, exe); return false; }
                 // Launch the replacement and return true so Main exits before taking the
                 // single-instance mutex, leaving it free for the new process.
-                Process.Start(new ProcessStartInfo(ate) { WorkingDirectory = Path.GetDirectoryName(ate), UseShellExecute = false });
+                Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = false });
                 return true;
             }
             catch
@@ -279,11 +279,11 @@ namespace FenreVo
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
             // Window width is capped at 1100 px and kept 40 px narrower than the primary screen's
             // working area.
-            int ancho = Math.Min(1100, Screen.PrimaryScreen.WorkingArea.Width - 40);
+            int largura = Math.Min(1100, Screen.PrimaryScreen.WorkingArea.Width - 40);
             // For example, a width of 1100 gives S = 1100/1672 ≈ 0.658 and a height of 941 × 0.658
             // ≈ 619.
-            S = ancho / (float)LO;
-            ClientSize = new Size(ancho, (int)(AO * S));
+            S = largura / (float)LO;
+            ClientSize = new Size(largura, (int)(AO * S));
             at = new Atualizador(Path.GetDirectoryName(Application.ExecutablePath));
             at.Progresso += delegate(string t, double p)
             {
