@@ -431,7 +431,7 @@ namespace FenreVo
                 bool achou = false;
                 for (int i = 0; i < linhas.Count; i++)
                 {
-                    if (linhas[i].StartsWith("PresetPath=", StringComparison.OrdinalIgnoreCase)) { linhas[i] = "PresetPath=.\\FenreVoRemastered.ini"; achou = true; }
+                    if (linhas[i].StartsWith("PresetPath=", StringComparison.OrdinalIgnoreCase)) { linhas[i] = "PresetPath=.\\" + Preset; achou = true; }
                     else if (linhas[i].StartsWith("IntermediateCachePath=", StringComparison.OrdinalIgnoreCase))
                     {
                         string v = linhas[i].Substring("IntermediateCachePath=".Length).Trim();
@@ -447,7 +447,7 @@ namespace FenreVo
                     // end when absent.
                     int g = linhas.FindIndex(delegate(string l) { return l.Trim().Equals("[GENERAL]", StringComparison.OrdinalIgnoreCase); });
                     if (g < 0) { linhas.Add("[GENERAL]"); g = linhas.Count - 1; }
-                    linhas.Insert(g + 1, "PresetPath=.\\FenreVoRemastered.ini");
+                    linhas.Insert(g + 1, "PresetPath=.\\" + Preset);
                 }
                 File.WriteAllLines(arq, linhas.ToArray());
                 return true;
