@@ -56,8 +56,7 @@ namespace FenreVo
             {
                 // A missing or unreadable options file gives an empty set, so SalvarOpcao then
                 // rewrites the file with only the key being saved.
-                var s = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(OpcoesArq));
-                return s == null ? new Dictionary<string, object>() : s;
+                return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(OpcoesArq)) ?? new Dictionary<string, object>();
             }
             catch { return new Dictionary<string, object>(); }
         }
